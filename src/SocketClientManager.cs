@@ -396,7 +396,7 @@ namespace GeneIndependCalculateOption
             {
                 byte[] buffer = new byte[SizeOfT];
                 Array.Copy(p, index, buffer, 0, SizeOfT);
-                T ts = (T)GeneByteConvert.BytesToStruct<T>(buffer);
+                T ts = (T)BytesToStruct<T>(buffer);
 
                 list.Add(ts);
 
