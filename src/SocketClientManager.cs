@@ -129,10 +129,7 @@ namespace GeneIndependCalculateOption
     /// </summary>
     public class SockeServeManager
     {
-        /// <summary>
-        /// The server field is static, so a second instance replaces the server held by the first.
-        /// </summary>
-        static TcpSocketSaeaServer server;
+        TcpSocketSaeaServer server;
         List<TcpSocketSaeaSession> listClient = new List<TcpSocketSaeaSession>();
 
         public SockeServeManager(int port)
