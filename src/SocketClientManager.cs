@@ -145,7 +145,8 @@ namespace GeneIndependCalculateOption
 
         public virtual void OnSessionStarted(TcpSocketSaeaSession session)
         {
-            listClient.Add(session);
+            lock (listClient)
+                listClient.Add(session);
         }
 
 
@@ -185,16 +186,19 @@ namespace GeneIndependCalculateOption
         }
 
         /// <summary>
-        /// Sends the same bytes to every session in the list; the InvalidOperationException catch
-        /// covers the list changing while a session opens or closes during the loop.
+        /// Sends the same bytes to every session in the list; the lock keeps a session that opens or
+        /// closes from changing the list during the loop.
         /// </summary>
         public void SendToClient(byte[] data)
         {
             try
             {
-                foreach (TcpSocketSaeaSession client in listClient)
+                lock (listClient)
                 {
-                    client.SendAsync(data);
+                    foreach (TcpSocketSaeaSession client in listClient)
+                    {
+                        client.SendAsync(data);
+                    }
                 }
             }
             catch (System.InvalidOperationException)
@@ -218,7 +222,8 @@ namespace GeneIndependCalculateOption
         /// </summary>
         public virtual void OnSessionClosed(TcpSocketSaeaSession session)
         {
-            listClient.Remove(session);
+            lock (listClient)
+                listClient.Remove(session);
         }
     }
 
