@@ -318,10 +318,9 @@ namespace GeneIndependCalculateOption
         private static int Byte2Int32(byte[] buf)
         {
             int tmpValue = 0;
-            int count = 4;
             for (int i = 0; i < buf.Length; i++)
             {
-                tmpValue += ((int)buf[i]) << (i * 8);
+                tmpValue += buf[i] << (i * 8);
             }
             return tmpValue;
         }
@@ -339,7 +338,6 @@ namespace GeneIndependCalculateOption
             byte[] response = new byte[count];
             Array.Copy(data, offset, response, 0, count);
             byte[] buf1 = new byte[4];
-            string tmp = Encoding.UTF8.GetString(response, 0, 4);
             Array.Copy(response, 0, buf1, 0, 4);
             // The first four bytes are read as a little-endian Int32 function id; it matches the
             // leading SocketEnum field of each record, so 1 is option, 2 is chain, 4 is a chain
@@ -398,7 +396,7 @@ namespace GeneIndependCalculateOption
             {
                 byte[] buffer = new byte[SizeOfT];
                 Array.Copy(p, index, buffer, 0, SizeOfT);
-                T ts = (T)BytesToStruct<T>(buffer);
+                T ts = BytesToStruct<T>(buffer);
 
                 list.Add(ts);
 
