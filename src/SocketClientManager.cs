@@ -302,9 +302,9 @@ namespace GeneIndependCalculateOption
     {
         SocketClientManager manager;
 
-        public SocektClientEventDispatcher(SocketClientManager a)
+        public SocektClientEventDispatcher(SocketClientManager m)
         {
-            manager = a;
+            manager = m;
         }
         public async Task OnServerConnected(TcpSocketSaeaClient client)
         {
@@ -340,23 +340,22 @@ namespace GeneIndependCalculateOption
             byte[] buf1 = new byte[4];
             Array.Copy(response, 0, buf1, 0, 4);
             // The first four bytes are read as a little-endian Int32 function id; it matches the
-            // leading SocketEnum field of each record, so 1 is option, 2 is chain, 4 is a chain
-            // list and 5 an option list.
-            int b = Byte2Int32(buf1);
+            // leading SocketEnum field of each record.
+            SocketEnum functionID = (SocketEnum)Byte2Int32(buf1);
 
-            if (b == 1)
+            if (functionID == SocketEnum.option)
             {
                 // A single record shorter than the struct is zero-padded and a longer one is cut
                 // to the struct size, so one receive always yields exactly one record.
                 OptionSocketStruct o = BytesToStruct<OptionSocketStruct>(PadToStructSize<OptionSocketStruct>(response, count));
                 manager.OnReturnOptionGreeks(o);
             }
-            else if (b == 2)
+            else if (functionID == SocketEnum.chain)
             {
                 ChainSocketStruct o = BytesToStruct<ChainSocketStruct>(PadToStructSize<ChainSocketStruct>(response, count));
                 manager.OnReturnChainMessage(o);
             }
-            else if (b == 4)
+            else if (functionID == SocketEnum.listChain)
             {
                 // Only whole records are decoded; with a 100-byte struct and a count of 250, two
                 // records are returned and the last 50 bytes are dropped.
@@ -364,7 +363,7 @@ namespace GeneIndependCalculateOption
                     manager.OnReturnChainMessage(i);
 
             }
-            else if (b == 5)
+            else if (functionID == SocketEnum.listOption)
             {
                 foreach (var i in this.MarshalPtrToStructArray<OptionSocketStruct>(response, count))
                     manager.OnReturnOptionGreeks(i);
