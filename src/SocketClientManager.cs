@@ -337,11 +337,11 @@ namespace GeneIndependCalculateOption
             }
             byte[] response = new byte[count];
             Array.Copy(data, offset, response, 0, count);
-            byte[] buf1 = new byte[4];
-            Array.Copy(response, 0, buf1, 0, 4);
+            byte[] functionIDBytes = new byte[4];
+            Array.Copy(response, 0, functionIDBytes, 0, 4);
             // The first four bytes are read as a little-endian Int32 function id; it matches the
             // leading SocketEnum field of each record.
-            SocketEnum functionID = (SocketEnum)Byte2Int32(buf1);
+            SocketEnum functionID = (SocketEnum)Byte2Int32(functionIDBytes);
 
             if (functionID == SocketEnum.option)
             {
@@ -352,21 +352,21 @@ namespace GeneIndependCalculateOption
             }
             else if (functionID == SocketEnum.chain)
             {
-                ChainSocketStruct o = BytesToStruct<ChainSocketStruct>(PadToStructSize<ChainSocketStruct>(response, count));
-                manager.OnReturnChainMessage(o);
+                ChainSocketStruct c = BytesToStruct<ChainSocketStruct>(PadToStructSize<ChainSocketStruct>(response, count));
+                manager.OnReturnChainMessage(c);
             }
             else if (functionID == SocketEnum.listChain)
             {
                 // Only whole records are decoded; with a 100-byte struct and a count of 250, two
                 // records are returned and the last 50 bytes are dropped.
-                foreach (var i in this.MarshalPtrToStructArray<ChainSocketStruct>(response, count))
-                    manager.OnReturnChainMessage(i);
+                foreach (var c in this.MarshalPtrToStructArray<ChainSocketStruct>(response, count))
+                    manager.OnReturnChainMessage(c);
 
             }
             else if (functionID == SocketEnum.listOption)
             {
-                foreach (var i in this.MarshalPtrToStructArray<OptionSocketStruct>(response, count))
-                    manager.OnReturnOptionGreeks(i);
+                foreach (var o in this.MarshalPtrToStructArray<OptionSocketStruct>(response, count))
+                    manager.OnReturnOptionGreeks(o);
             }
             await Task.CompletedTask;
         }
